@@ -8,7 +8,7 @@ namespace Dratara.LicensingServer
     public class LicensingWorkstation
     {
         //Wersja formatu pliku XML zapytania do serwera
-        private const int REQUEST_XML_VERSION = 1;
+        private const int REQUEST_XML_VERSION = 2;
         private enum ResponseType { LicenseOKWorkstationAdded, LicenseOK, LicenseNotFound, MaxWorkstations, LicenseOKUnknownWorkstation };
 
         private ILicensingResponseHandler _handler;
