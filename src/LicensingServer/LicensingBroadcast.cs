@@ -32,7 +32,15 @@ namespace Dratara.LicensingServer
 
             //Wysyłanie zapytania
             byte[] bytes = Encoding.ASCII.GetBytes(LicensingBroadcastCommon.WHERE_ARE_YOU);
-            clientSocket.SendTo(bytes, socketBroadcastEndPoint);
+            try
+            {
+                clientSocket.SendTo(bytes, socketBroadcastEndPoint);
+            }
+            catch
+            {
+                clientSocket.Close();
+                throw;
+            }
 
             //Nasłuchiwanie odpowiedzi
             List<string> serversFound = new List<string>();

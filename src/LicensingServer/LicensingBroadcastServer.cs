@@ -35,6 +35,7 @@ namespace Dratara.LicensingServer
             catch (Exception ex)
             {
                 LicensingService.LogEvent("ERROR: " + ex.Message + "\n\n" + ex.StackTrace);
+                listenSocket.Close();
                 return;
             }
 
@@ -77,6 +78,10 @@ namespace Dratara.LicensingServer
             catch (Exception ex)
             {
                 LicensingService.LogEvent("ERROR: " + ex.Message + "\n\n" + ex.StackTrace);
+            }
+            finally
+            {
+                listenSocket.Close();
             }
 
             LicensingService.LogEvent("Zakończenie wątku LicensingBroadcastServer.ListenForClients()");
