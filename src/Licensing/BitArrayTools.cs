@@ -21,7 +21,7 @@ namespace Dratara.Licensing
         /// <returns></returns>
         internal static BitArray CreateBitArray(int keyAlphanumericLength, bool initializeRandomValues)
         {
-            BitArray bitArray = new BitArray(BAT2 * keyAlphanumericLength);
+            BitArray bitArray = new BitArray(BITS_PER_CHAR * keyAlphanumericLength);
             if (initializeRandomValues)
             {
                 FillRandomValues(bitArray);
@@ -54,11 +54,11 @@ namespace Dratara.Licensing
         internal static void CalcAndSetCRC(BitArray bitArray, int crcStartIdx)
         {
             //Czyszczenie CRC
-            BitArrayTools.SetValueToArray(0, BAT4, bitArray, crcStartIdx);
+            BitArrayTools.SetValueToArray(0, CRC_LENGTH, bitArray, crcStartIdx);
             //Liczenie CRC
-            byte crcValue = BitArrayTools.CalcCRC(bitArray, BAT3);
+            byte crcValue = BitArrayTools.CalcCRC(bitArray, CRC_MOD);
             //Wstawianie CRC
-            BitArrayTools.SetValueToArray(crcValue, BAT4, bitArray, crcStartIdx);
+            BitArrayTools.SetValueToArray(crcValue, CRC_LENGTH, bitArray, crcStartIdx);
         }
 
         /// <summary>
@@ -74,16 +74,16 @@ namespace Dratara.Licensing
         /// </summary>
         internal static bool ValidateCRC(BitArray bitArray, int crcStartIdx)
         {
-            int definedCRC = GetCRC(bitArray, crcStartIdx, BAT4); //CRC wstawione do kodu
+            int definedCRC = GetCRC(bitArray, crcStartIdx, CRC_LENGTH); //CRC wstawione do kodu
 
             //Kopiowanie bitArray
             BitArray bitArray2 = (BitArray)bitArray.Clone();
 
             //Czyszczenie CRC wstawionego do kodu
-            BitArrayTools.SetValueToArray(0, BAT4, bitArray2, crcStartIdx);
+            BitArrayTools.SetValueToArray(0, CRC_LENGTH, bitArray2, crcStartIdx);
 
             //Wlicz CRC ponownie
-            int calculatedCRC = CalcCRC(bitArray2, BAT3);
+            int calculatedCRC = CalcCRC(bitArray2, CRC_MOD);
             return definedCRC == calculatedCRC;
         }
 
@@ -124,17 +124,17 @@ namespace Dratara.Licensing
         /// </summary>
         internal static string ConvertBitArrayToAscii(BitArray bitArray)
         {
-            int byteCount = (int)Math.Ceiling((double)bitArray.Length / (double)BAT2);
+            int byteCount = (int)Math.Ceiling((double)bitArray.Length / BITS_PER_CHAR);
             string result = string.Empty;
             for (int i = 0; i < byteCount; i++)
             {
                 byte value = 0;
-                int idx = i * BAT2;
-                for (byte j = 0; j < BAT2; j++)
+                int idx = i * BITS_PER_CHAR;
+                for (byte j = 0; j < BITS_PER_CHAR; j++)
                 {
                     if (bitArray[idx + j]) { value |= (byte)(1 << j); }
                 }
-                result += BAT1[value];
+                result += KEY_ALPHABET[value];
             }
             return result;
         }
@@ -153,14 +153,14 @@ namespace Dratara.Licensing
         /// <param name="valueForUnknownChar">Wartość dla nieznanego znaku</param>
         internal static BitArray ConvertAsciiToBitsArray(string key, byte valueForUnknownChar)
         {
-            int keyLength = key.Length * BAT2;
+            int keyLength = key.Length * BITS_PER_CHAR;
             BitArray bitArray = new BitArray(keyLength);
             int idx = 0;
             for (int i = 0; i < key.Length; i++)
             {
-                int lIdx = BAT1.IndexOf(key[i]);
+                int lIdx = KEY_ALPHABET.IndexOf(key[i]);
                 if (lIdx == -1) { lIdx = valueForUnknownChar; }
-                for (byte j = 0; j < BAT2; j++)
+                for (byte j = 0; j < BITS_PER_CHAR; j++)
                 {
                     byte testMask = (byte)(1 << j);
                     bitArray[idx++] = ((lIdx & testMask) == testMask);
@@ -187,9 +187,9 @@ namespace Dratara.Licensing
         }
 
         //Stałe globalne dla kluczy licencji
-        static string BAT1 = "V72DM3FKZB9CXAWEGLQ4HT6NP1R8YU5J";
-        static byte BAT2 = 5;      //liczba bitów, które kodują 1 znak z tablicy BAT1
-        static byte BAT3 = 32;     //Używane do obliczania CRC
-        static byte BAT4 = 5;      //Długość CRC
+        static string KEY_ALPHABET = "V72DM3FKZB9CXAWEGLQ4HT6NP1R8YU5J";
+        static byte BITS_PER_CHAR = 5;      //liczba bitów, które kodują 1 znak z tablicy KEY_ALPHABET
+        static byte CRC_MOD = 32;     //Używane do obliczania CRC
+        static byte CRC_LENGTH = 5;      //Długość CRC
     }
 }
