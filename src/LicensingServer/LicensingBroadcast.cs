@@ -25,7 +25,7 @@ namespace Dratara.LicensingServer
         public string[] SendBroadcast()
         {
             Socket clientSocket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-            clientSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, (int)1);
+            clientSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, 1);
 
             //Określa miejsce, do którego wysyłane będzie zapytanie
             IPEndPoint socketBroadcastEndPoint = new IPEndPoint(IPAddress.Broadcast, _port);

@@ -308,12 +308,12 @@ namespace Dratara.LicensingServer
                 //Odczytywanie ustawień
                 int udpPort = 3001;
                 int tcpPort = 3000;
-                DataRow drUdpPort = (DataRow)_licensingDataSet.Settings.Rows.Find(LicensingDataSet.KEY_UDP_PORT);
+                DataRow drUdpPort = _licensingDataSet.Settings.Rows.Find(LicensingDataSet.KEY_UDP_PORT);
                 if (drUdpPort != null)
                 {
                     udpPort = int.Parse((string)drUdpPort[LicensingDataSet.VALUE]);
                 }
-                DataRow drTcpPort = (DataRow)_licensingDataSet.Settings.Rows.Find(LicensingDataSet.KEY_TCP_PORT);
+                DataRow drTcpPort = _licensingDataSet.Settings.Rows.Find(LicensingDataSet.KEY_TCP_PORT);
                 if (drTcpPort != null)
                 {
                     tcpPort = int.Parse((string)drTcpPort[LicensingDataSet.VALUE]);

@@ -91,8 +91,7 @@ namespace Dratara.LicensingServer
                     continue;
                 }
 
-                string s2 = encoder.GetString(bytesReceived, 0, recv);
-                s += s2;
+                s += encoder.GetString(bytesReceived, 0, recv);
 
                 begIdx = s.IndexOf(BEGIN_TAG);
                 endIdx = s.IndexOf(END_TAG);
