@@ -60,8 +60,8 @@ namespace Dratara.LicensingServer
                 if (stringReceived.StartsWith(LicensingBroadcastCommon.I_AM_HERE))
                 {
                     //Serwer odpowiedział
-                    String[] ff = stringReceived.Split('|');
-                    serversFound.Add(((IPEndPoint)receivedSenderRemote).Address.ToString() + ':' + ff[1]);
+                    String[] responseParts = stringReceived.Split('|');
+                    serversFound.Add(((IPEndPoint)receivedSenderRemote).Address.ToString() + ':' + responseParts[1]);
                 }
             }
 
